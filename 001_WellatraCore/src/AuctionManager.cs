@@ -172,7 +172,7 @@ public sealed class AuctionManager
         // When the lock or reload fails here, the status change cannot be recorded, so bidding is
         // stopped.
         if(transaction is null||!Reload()){_healthy=false;return;}
-        int i=_entries.FindIndex(e=>e.RequestId==command.RequestId);if(i<0)return;
+        int i=_entries.FindIndex(e=>e.RequestId==command.ClientRequestId);if(i<0)return;
         _entries[i]=_entries[i] with{Status=status};
         try{Persist();}catch(Exception e) when(e is IOException or UnauthorizedAccessException){_healthy=false;Status="Teklif defteri güncellenemedi: "+e.Message;}
     }

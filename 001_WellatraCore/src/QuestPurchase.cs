@@ -86,11 +86,9 @@ public static class QuestPurchases
     {
         // Without needs the user's settings are returned unchanged.
         if (needs.Count == 0) return user;
-        var c = user with { TrackingEnabled = true };
-        c.Enabled = user.Enabled || quest.Count > 0;
         // When the user's market was off, their rules are disabled, so turning the market on runs
         // only the quest rules, which go after the user rules.
-        c.Rules = [.. user.Enabled ? user.Rules : user.Rules.Select(r => r with { Enabled = false }), .. quest];
-        return c;
+        return user with { TrackingEnabled = true, Enabled = user.Enabled || quest.Count > 0,
+            Rules = [.. user.Enabled ? user.Rules : user.Rules.Select(r => r with { Enabled = false }), .. quest] };
     }
 }

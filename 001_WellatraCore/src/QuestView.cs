@@ -4,10 +4,6 @@
  */
 namespace Wellatra.Core;
 
-public sealed record QuestObjectiveView(string Kind, string Label, string Value);
-
-public sealed record QuestRewardView(string Kind, string Label);
-
 public sealed record QuestView(
     int Id,
     string Name,
