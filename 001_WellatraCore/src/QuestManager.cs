@@ -41,7 +41,7 @@ public static class WorkmapManager
     public static List<int>? Route(GameSnapshot snapshot, int mapId, WorkmapConfig config)
     {
         if (snapshot.MapId == mapId) return [];
-        var maps = snapshot.WorkMaps.GroupBy(m => m.Id).ToDictionary(g => g.Key, g => g.First());
+        var maps = snapshot.WorkMaps.DistinctBy(m => m.Id).ToDictionary(m => m.Id);
         var previous = new Dictionary<int, int> { [snapshot.MapId] = snapshot.MapId };
         var queue = new Queue<int>([snapshot.MapId]);
         while (queue.TryDequeue(out var current))

@@ -76,13 +76,15 @@ public sealed class StateTests : IDisposable
     public void FeatureFlags_QuestSystemOffTurnsQuestAutomationAndAssistOff()
     {
         var config = new BotConfig { QuestAutomation = new() { Enabled = true }, QuestAssist = true };
-        Assert.Same(config, FeatureFlags.Effective(config));
-        FeatureFlags.QuestSystem = false;
+        var questSystem = FeatureFlags.QuestSystem;
         try
         {
+            FeatureFlags.QuestSystem = true;
+            Assert.Same(config, FeatureFlags.Effective(config));
+            FeatureFlags.QuestSystem = false;
             var effective = FeatureFlags.Effective(config);
             Assert.False(effective.QuestAutomation.Enabled || effective.QuestAssist);
         }
-        finally { FeatureFlags.QuestSystem = true; }
+        finally { FeatureFlags.QuestSystem = questSystem; }
     }
 }
