@@ -13,10 +13,6 @@ public static class SecureStore
 {
     private const int Nonce = 12, Tag = 16;
 
-    private static string KeyPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
-        "Ralbetix", "store.key");
-
     public static void Save<T>(string path, T value)
     {
         var plain = JsonSerializer.SerializeToUtf8Bytes(value, ReleaseVerifier.Json);
@@ -41,12 +37,14 @@ public static class SecureStore
 
     private static byte[] Key()
     {
-        if (File.Exists(KeyPath)) return File.ReadAllBytes(KeyPath);
-        Directory.CreateDirectory(Path.GetDirectoryName(KeyPath)!);
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.Create), "Ralbetix", "store.key");
+        if (File.Exists(path)) return File.ReadAllBytes(path);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var key = RandomNumberGenerator.GetBytes(32);
         // Another process may create the key first; its key is then the one to use.
-        try { Write(KeyPath, key, FileMode.CreateNew); return key; }
-        catch (IOException) when (File.Exists(KeyPath)) { return File.ReadAllBytes(KeyPath); }
+        try { Write(path, key, FileMode.CreateNew); return key; }
+        catch (IOException) when (File.Exists(path)) { return File.ReadAllBytes(path); }
     }
 
     private static void Write(string path, byte[] data, FileMode mode)
