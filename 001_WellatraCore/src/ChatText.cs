@@ -127,7 +127,7 @@ public sealed class ChatScheduler
 	{
 		if (_statePath is null) return;
 		Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_statePath))!);
-		var payload = _attempted.OrderDescending().Take(5000).ToArray();
+		var payload = _attempted.OrderByDescending(key => key[(key.LastIndexOf(':') + 1)..], StringComparer.Ordinal).Take(5000).ToArray();
 		// The temp file is written first and then moved over the state file, so a failed write
 		// leaves the old file intact.
 		var temp = _statePath + ".tmp";

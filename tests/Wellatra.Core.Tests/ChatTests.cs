@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Wellatra.Core;
 
 namespace Wellatra.Core.Tests;
@@ -33,6 +34,16 @@ public sealed class ChatTests : IDisposable
         Assert.Contains(config.Schedules[0].Id + ":2026-12-18", File.ReadAllText(_state));
         Assert.Null(CrossNoon(new ChatScheduler(_state), config));
         Assert.Null(new ChatScheduler().Tick(Noon.AddSeconds(1), true, Chat(Noon), config));
+    }
+
+    [Fact]
+    public void Tick_KeepsTodaysKeyWhenTheStateFileIsFull()
+    {
+        var older = Enumerable.Range(0, 5000).Select(i => $"{i:x4}".PadLeft(32, 'f') + ":2026-09-01");
+        File.WriteAllText(_state, JsonSerializer.Serialize(older));
+        var config = Config("Merhaba");
+        Assert.NotNull(CrossNoon(new ChatScheduler(_state), config));
+        Assert.Null(CrossNoon(new ChatScheduler(_state), config));
     }
 
     [Fact]
