@@ -34,13 +34,13 @@ public sealed class SessionLog(string directory, long fileLimit = 4 * 1024 * 102
             if (_path is null || !Path.GetFileName(_path).StartsWith(day, StringComparison.Ordinal)
                 || File.Exists(_path) && new FileInfo(_path).Length + bytes > fileLimit)
             {
-                _path = Path.Combine(directory, day + ".log");
+                _path = Path.Combine(Path.GetFullPath(directory), day + ".log");
                 // Tries the base name, then parts 0001 onward, until a file is missing or has
                 // room; a new file takes any line.
                 for (var part = 1; File.Exists(_path) && new FileInfo(_path).Length + bytes > fileLimit; part++)
                 {
                     if (part > 9999) throw new IOException("Günlük dosyası sınırına ulaşıldı.");
-                    _path = Path.Combine(directory, $"{day}.{part:0000}.log");
+                    _path = Path.Combine(Path.GetFullPath(directory), $"{day}.{part:0000}.log");
                 }
                 _nextCleanup = default;
             }

@@ -39,4 +39,14 @@ public sealed class SessionLogTests : IDisposable
         new SessionLog(_dir, fileLimit: 1000, totalLimit: 2500, retentionDays: 30).Append("satır", At);
         Assert.Equal(["2026-01-01.txt", "2026-12-11.log", "2026-12-18.log", "notlar.log"], Files());
     }
+
+    [Fact]
+    public void Append_KeepsTheCurrentFileOfARelativeDirectory()
+    {
+        var newer = Path.Combine(_dir, "2026-12-17.log");
+        File.WriteAllText(newer, new string('x', 1000));
+        File.SetLastWriteTimeUtc(newer, DateTime.UtcNow.AddDays(1));
+        new SessionLog(Path.GetRelativePath(Environment.CurrentDirectory, _dir), fileLimit: 1000, totalLimit: 1000).Append("satır", At);
+        Assert.Equal(["2026-12-18.log"], Files());
+    }
 }
