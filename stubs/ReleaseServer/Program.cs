@@ -37,7 +37,6 @@ public static class Program
                 using (var stop = new CancellationTokenSource())
                 {
                     Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
-                    Console.WriteLine($"http://127.0.0.1:{port}/ adresinden {Path.GetFullPath(folder)} sunuluyor.");
                     await ServeAsync(folder, int.Parse(port), stop.Token);
                 }
                 return 0;
@@ -79,12 +78,16 @@ public static class Program
         return new(payload, Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256)));
     }
 
-    /// <summary>Serves GET requests for files under folder until the token is cancelled.</summary>
+    /// <summary>
+    /// Serves GET requests for files under folder until the token is cancelled; prints its address once
+    /// the listener has started.
+    /// </summary>
     public static async Task ServeAsync(string folder, int port, CancellationToken ct)
     {
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
+        Console.WriteLine($"http://127.0.0.1:{port}/ adresinden {Path.GetFullPath(folder)} sunuluyor.");
         using var stop = ct.Register(listener.Stop);
         while (!ct.IsCancellationRequested)
         {
