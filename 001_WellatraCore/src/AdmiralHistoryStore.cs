@@ -71,14 +71,15 @@ public sealed class AdmiralHistoryStore
         if (file is null || file.SchemaVersion != 1 || file.PlayerId != PlayerId || file.ServerId != ServerId) throw new InvalidDataException("Admiral history identity/schema mismatch.");
         lock (_gate)
         {
+            var clean = _savedRevision == _revision;
             var existing = _entries.Select(e => e.Key).ToHashSet(StringComparer.Ordinal);
             // Entries are filtered one by one, and keys already in memory are skipped. Take limits
             // how many pass the filter before deduplication. ObservedAt is cleared on every loaded
             // entry.
             foreach (var entry in file.Entries.Where(e => e.PlayerId == PlayerId && e.ServerId == ServerId && e.TypeId > 0 && e.MapId > 0 && e.AnnouncedAt <= now && e.AnnouncedAt >= now - Retention).Take(MaximumEntries)) if (existing.Add(entry.Key)) _entries.Add(entry with { ObservedAt = null });
-            // Trim may bump _revision, but copying it to _savedRevision afterwards leaves the
-            // store clean after a load.
-            Trim(now); _savedRevision = _revision;
+            // Trim may bump _revision, but copying it to _savedRevision afterwards leaves a store
+            // that was clean before the load clean after it; unsaved entries stay dirty.
+            Trim(now); if (clean) _savedRevision = _revision;
         }
     }
 

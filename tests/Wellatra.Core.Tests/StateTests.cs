@@ -35,6 +35,10 @@ public sealed class StateTests : IDisposable
         var other = new AdmiralHistoryStore(profile, "p2", "s1");
         File.Copy(store.FilePath, other.FilePath);
         await Assert.ThrowsAsync<InvalidDataException>(() => other.LoadAsync(Now));
+        var unsaved = new AdmiralHistoryStore(profile, "p1", "s1");
+        unsaved.Observe(Snapshot(3, [], []) with { HuntAnnouncements = [announcement with { Sequence = 11 }] }, Now.AddSeconds(3));
+        await unsaved.LoadAsync(Now.AddSeconds(3));
+        Assert.True(unsaved.Dirty);
     }
 
     [Fact]
