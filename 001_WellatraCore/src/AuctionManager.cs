@@ -76,11 +76,11 @@ public sealed class AuctionManager
         if(auction.Ready&&auction.CanBid&&auction.PlayerId==s.PlayerId&&Fresh(auction.ReceivedAt,now))ObserveReceipts(auction,now);
         // Smallest positive time left across all items, or double.MaxValue when none is still
         // running.
-        double nextBid=auction.Items.Select(i=>Remaining(i,s.ReceivedAt,now)).Where(n=>n>0).DefaultIfEmpty(double.MaxValue).Min();
+        double nextBid=auction.Items.Select(i=>Remaining(i,auction.ReceivedAt,now)).Where(n=>n>0).DefaultIfEmpty(double.MaxValue).Min();
         // One second when any enabled rule's item is inside its bid window or any auction ends
         // within 60 s, five seconds within 120 s, otherwise 30; for example, a nearest end of 90 s
         // with no window open gives 5.
-        int interval=auction.Items.Any(i=>config.Rules.Any(r=>r.Enabled&&r.ItemId==i.Id&&r.Duration==i.Duration&&Remaining(i,s.ReceivedAt,now)>0&&Remaining(i,s.ReceivedAt,now)<=r.SecondsBeforeEnd))||nextBid<=60?1:nextBid<=120?5:30;
+        int interval=auction.Items.Any(i=>config.Rules.Any(r=>r.Enabled&&r.ItemId==i.Id&&r.Duration==i.Duration&&Remaining(i,auction.ReceivedAt,now)>0&&Remaining(i,auction.ReceivedAt,now)<=r.SecondsBeforeEnd))||nextBid<=60?1:nextBid<=120?5:30;
         // Can only pull the next refresh earlier: if the interval drops from 30 to 1, the refresh
         // is due one second after the last one instead of waiting out the old 30.
         var cadence=_lastRefresh.AddSeconds(interval);if(cadence<_nextRefresh)_nextRefresh=cadence;
@@ -111,7 +111,7 @@ public sealed class AuctionManager
         foreach(var rule in config.Rules.Where(r=>r.Enabled))
         {
             var item=auction.Items.FirstOrDefault(i=>i.Id==rule.ItemId&&i.Duration==rule.Duration);if(item is null)continue;
-            double remaining=Remaining(item,s.ReceivedAt,now);if(remaining<=0||remaining>rule.SecondsBeforeEnd)continue;
+            double remaining=Remaining(item,auction.ReceivedAt,now);if(remaining<=0||remaining>rule.SecondsBeforeEnd)continue;
             if(!item.RoundVerified||string.IsNullOrWhiteSpace(item.RoundId)){Status=rule.Name+": müzayede turu doğrulanmadı.";continue;}
             if(item.CurrencyKind!=rule.CurrencyKind||item.CurrencyItemId!=rule.CurrencyItemId){Status=rule.Name+": teklif para birimi değişti.";continue;}
             // Any ledger entry for this player, server, item, duration and round blocks a repeat,

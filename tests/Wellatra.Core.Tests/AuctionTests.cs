@@ -48,6 +48,17 @@ public sealed class AuctionTests : IDisposable
     }
 
     [Fact]
+    public void NextCommand_AgesTheCountdownFromTheAuctionReply()
+    {
+        var manager = new AuctionManager(_ledger);
+        Next(manager, 0, 1);
+        var snapshot = Snapshot(0.3, 2);
+        var item = snapshot.Auction.Items[0] with { EndAt = null, RemainingSeconds = 31 };
+        var bid = manager.NextCommand(snapshot with { Auction = snapshot.Auction with { ReceivedAt = Now.AddSeconds(-1.7), Items = [item] } }, Config(), Now.AddSeconds(0.3), true);
+        Assert.Equal(CommandKind.PlaceAuctionBid, bid?.Kind);
+    }
+
+    [Fact]
     public void LedgerStatus_FollowsAcceptanceFailureAndReceipt()
     {
         var manager = new AuctionManager(_ledger);
