@@ -144,17 +144,18 @@ internal static class QuestDefinitionParser
             }
 
             Match titleMatch = Regex.Match(flat, "title\\s*=\\s*[\"']([^\"']+)[\"']", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            string title = string.Empty;
             if (titleMatch.Success)
             {
-                string title = Cleanup.PlainText(titleMatch.Groups[1].Value);
-                // The label joins the stack's entries, and at the top level the stack is empty, so
-                // the label is an empty string.
-                values.Add(new QuestTreeItem(string.Join(" > ", stack), title));
+                title = Cleanup.PlainText(titleMatch.Groups[1].Value);
+                // The label joins the parents' titles from the outermost in, skipping untitled
+                // levels, and at the top level the stack is empty, so the label is an empty string.
+                values.Add(new QuestTreeItem(string.Join(" > ", stack.Reverse().Where(t => t.Length > 0)), title));
             }
 
             // The push happens even without a title, so the matching closing tag pops the right
             // level.
-            stack.Push(string.Empty);
+            stack.Push(title);
             match = match.NextMatch();
         }
 

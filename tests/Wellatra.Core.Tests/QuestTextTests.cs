@@ -77,7 +77,7 @@ public class QuestTextTests
             <quest name="Av &amp; Kaç" type='DAILY' category="Daily" required-level="x" required-level="12" acceptance="NPC" completion="AUTO">
               <description>Bir <b>iki</b>
                 üç</description><category>Exam</category><description>ikinci</description>
-              <treeText title="Kök"><treeText><treeText title="Yaprak"></treeText></treeText></treeText>
+              <treeText title="Kök"><treeText title="Dal"><treeText><treeText title="Yaprak"></treeText></treeText></treeText></treeText>
               openGalaxyMap('3'); show("envanter"); moveToMapXY(10, -5)
               <clickCredits>5 &amp; 6</clickCredits><clickUridium>1</clickHonor>
             </quest>
@@ -85,8 +85,8 @@ public class QuestTextTests
         Assert.Equal(new QuestMetadata("Av & Kaç", "DAILY", "Daily", 12, "NPC", "AUTO", "Bir iki üç"), QuestDefinitionParser.ParseMetadata(text));
         Assert.Equal("Level", QuestDefinitionParser.ParseMetadata("<category>Level</category><category>Exam</category>").Category);
         Assert.Null(QuestDefinitionParser.ParseMetadata("<description>a</category>").Description);
-        Assert.Equal(["Kök", "Yaprak"], QuestDefinitionParser.ParseTree(text).Select(t => t.Title));
-        Assert.Equal("", QuestDefinitionParser.ParseTree(text)[0].Label);
+        Assert.Equal(["Kök", "Dal", "Yaprak"], QuestDefinitionParser.ParseTree(text).Select(t => t.Title));
+        Assert.Equal(["", "Kök", "Kök > Dal"], QuestDefinitionParser.ParseTree(text).Select(t => t.Label));
         Assert.Equal(["openGalaxyMap 3", "screen envanter", "moveToMapXY 10 -5"], QuestDefinitionParser.ParseObjectives(text).Select(o => $"{o.ActionHint} {o.Value}"));
         Assert.Equal([new QuestRewardCandidate("Credits", "5 & 6")], QuestDefinitionParser.ParseRewards(text));
         Assert.Equal(["Bir iki üç", "ikinci"], QuestDefinitionParser.ParsePlainMetadataText(text, "Description"));
