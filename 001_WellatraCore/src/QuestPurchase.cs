@@ -55,7 +55,9 @@ public static class QuestPurchases
                 // Items the quest hands out itself are not bought for possession or delivery, but
                 // equip conditions are still bought.
                 if (o.Kind != "ITEMEQUIPPED" && (q.ItemSources ?? []).Any(v => v.ItemKind == o.ItemKind && v.ItemId == id)) continue;
-                var missing = req - Stock(s, o.ItemKind, id);
+                // Items already delivered have left the inventory, so a delivery needs only what
+                // still remains.
+                var missing = (o.Kind == "DELIVERITEM" ? Remaining(o) : req) - Stock(s, o.ItemKind, id);
                 if (missing > 0) result.Add(new(q.Id, o.ItemKind, id, missing, o.Kind == "ITEMEQUIPPED" ? "donatılacak eşya" : "teslim edilecek eşya"));
             }
         }

@@ -45,12 +45,12 @@ public class MarketTests
             QuestStateReady = true,
             InventoryBalances = [new("NONPERISHABLE", 401, 1), new("QUESTITEMS", 601, 2)],
             Quests = [new QuestInfo(1001, "Korsan Avı", "DAILY", false,
-                [Condition("BOX", 3, box: 301), Condition("DELIVERITEM", 5, "QUESTITEMS", 601), Condition("ITEMEQUIPPED", 1, "CANNONS", 9), Condition("ITEMPOSSESION", 1, "CANNONS", 8)],
+                [Condition("BOX", 3, box: 301), Condition("DELIVERITEM", 5, "QUESTITEMS", 601) with { Current = 2 }, Condition("ITEMEQUIPPED", 1, "CANNONS", 9), Condition("ITEMPOSSESION", 1, "CANNONS", 8)],
                 ItemSources: [new("CANNONS", 9, "Ödül", 0, [], ""), new("CANNONS", 8, "Ödül", 0, [], "")])],
         };
         Assert.Empty(QuestPurchases.Needs(snapshot with { QuestStateReady = false }, 1001));
         var needs = QuestPurchases.Needs(snapshot, 1001);
-        Assert.Equal(["NONPERISHABLE 401 1 Hazine Sandığı anahtarı", "QUESTITEMS 601 3 teslim edilecek eşya", "CANNONS 9 1 donatılacak eşya"],
+        Assert.Equal(["NONPERISHABLE 401 1 Hazine Sandığı anahtarı", "QUESTITEMS 601 1 teslim edilecek eşya", "CANNONS 9 1 donatılacak eşya"],
             needs.Select(n => $"{n.ItemKind} {n.ItemId} {n.Amount} {n.Reason}"));
 
         var market = new MarketSnapshot
