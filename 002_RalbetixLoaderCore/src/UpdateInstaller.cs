@@ -30,9 +30,10 @@ public sealed class UpdateInstaller
     public async Task InstallAsync(ApiClient api, SignedRelease signed, IProgress<double>? progress = null, CancellationToken ct = default)
     {
         var release=ReleaseVerifier.Decode(signed,null);
-        // The gate is taken before the try, so the finally only releases a gate this call holds.
+        // The gate is taken before the try, so the finally only releases a gate this call holds,
+        // even when cleanup throws; a cleanup error never hides the install's own error.
         // Stage and archive names are unique per call.
-        await _gate.WaitAsync(ct);string stage=Path.Combine(Root,"stage-"+Guid.NewGuid().ToString("N")),archive=stage+".zip";
+        await _gate.WaitAsync(ct);string stage=Path.Combine(Root,"stage-"+Guid.NewGuid().ToString("N")),archive=stage+".zip";bool failed=false;
         try{
         if(IsRunning())throw new IOException("Güncellemek için Ralbetix’yı durdurup kapatın.");
         CheckOwnedTree(Root,false);CheckOwnedTree(Current,false);
@@ -67,7 +68,7 @@ public sealed class UpdateInstaller
         // occupies current.
         try{Directory.Move(stage,Current);}catch{if(Directory.Exists(old)&&!Directory.Exists(Current))Directory.Move(old,Current);throw;}
         progress?.Report(100);
-        }finally{if(File.Exists(archive))File.Delete(archive);if(Directory.Exists(stage))DeleteOwned(stage);_gate.Release();}
+        }catch{failed=true;throw;}finally{try{if(File.Exists(archive))File.Delete(archive);if(Directory.Exists(stage))DeleteOwned(stage);}catch when(failed){}finally{_gate.Release();}}
     }
     public static async Task ExtractAsync(string archive, string destination, Release release, CancellationToken ct = default)
     {
