@@ -2,7 +2,6 @@
  * Holds one bid entry as an immutable record, set once through init-only properties and compared
  * by value.
  */
-using System;
 
 namespace Wellatra.Core;
 

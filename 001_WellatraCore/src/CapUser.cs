@@ -2,8 +2,6 @@
  * Immutable records of captain and slot state; the only logic is the captain's derived health
  * percentage.
  */
-using System;
-using System.Collections.Generic;
 
 namespace Wellatra.Core;
 
@@ -39,7 +37,7 @@ public record CaptainInfo(
     /// </summary>
     public double HealthPercent => MaxHp <= 0
         ? 0
-        : Math.Clamp((double)CurrentHp * 100.0 / MaxHp, 0, 100);
+        : Math.Clamp(CurrentHp * 100.0 / MaxHp, 0, 100);
 }
 
 public record CaptainSlot(

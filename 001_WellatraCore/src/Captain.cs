@@ -1,7 +1,5 @@
 namespace Wellatra.Core;
 
-using System.Text.Json;
-
 /// <summary>One row in a captain task list.</summary>
 public record CaptainTask(
     string Type, int Id, int Tier = 0, int Risk = 0, int Xp = 0,

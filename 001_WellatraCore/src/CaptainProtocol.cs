@@ -7,8 +7,6 @@
  */
 namespace Wellatra.Core;
 
-using System.Text.Json;
-
 public record CaptainSnapshot {
     public bool Ready { get; init; }
     public bool TasksReady { get; init; }

@@ -4,11 +4,6 @@
  */
 namespace Wellatra.Core;
 
-using System.Collections.Generic;
-using System.Net.WebSockets;
-using System.IO.Pipes;
-using System.Security.Principal;
-using System.Runtime.Versioning;
 using System.Text.Json;
 
 /// <summary>

@@ -6,7 +6,6 @@
  * visible and attackable there. Maps that are inaccessible, safe havens or unroutable are dropped,
  * and the rest are ranked.
  */
-using System.Reflection;
 using System.Text.Json;
 
 namespace Wellatra.Core;
