@@ -123,12 +123,12 @@ public sealed class AuctionManager
             var sameAccountCurrency=_entries.Where(e=>e.PlayerId==auction.PlayerId&&e.ServerId==auction.ServerId&&e.CurrencyKind==rule.CurrencyKind&&e.CurrencyItemId==rule.CurrencyItemId);
             // Starts from the inventory balance and subtracts each held amount, flooring at zero;
             // a balance of 1000 with holds of 300 and 800 gives 700 and then 0.
-            long recordedSpending=balance?.Amount??0;
+            long available=balance?.Amount??0;
             foreach(var held in sameAccountCurrency.Where(e=>e.Status is "Reserved"or"DispatchedUnconfirmed"or"Unknown"))
-                recordedSpending=held.Amount>recordedSpending?0:recordedSpending-held.Amount;
+                available=held.Amount>available?0:available-held.Amount;
             // With 700 available, a 500 bid and a reserve of 250, only 200 would remain, so the
             // rule is skipped.
-            if(budget is null||budget.DailyLimit<=0||budget.RoundLimit<=0||balance is null||recordedSpending<rule.Amount||budget.Reserve>recordedSpending-rule.Amount){Status=rule.Name+": bütçe veya korunacak bakiye yetersiz.";continue;}
+            if(budget is null||budget.DailyLimit<=0||budget.RoundLimit<=0||balance is null||available<rule.Amount||budget.Reserve>available-rule.Amount){Status=rule.Name+": bütçe veya korunacak bakiye yetersiz.";continue;}
             // The daily window uses the UTC date; the round window matches duration and round id
             // across all items, and entries count whatever their status.
             if(!Fits(sameAccountCurrency.Where(e=>e.At.UtcDateTime.Date==now.UtcDateTime.Date),budget.DailyLimit,rule.Amount)||!Fits(sameAccountCurrency.Where(e=>e.Duration==item.Duration&&e.RoundId==item.RoundId),budget.RoundLimit,rule.Amount)){Status=rule.Name+": günlük/tur bütçesi doldu.";continue;}

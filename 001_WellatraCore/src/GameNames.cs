@@ -192,16 +192,15 @@ public static partial class GameNames
         }
 
         string? space = CatalogSpace(kind);
-        if (space is not null && GameCatalog.Find(space, id) is { Resolved: true } ammo)
+        if (space is not null && GameCatalog.Find(space, id) is { Resolved: true } resolved)
         {
-            return ammo.Name;
+            return resolved.Name;
         }
 
-        string? named;
         // Bonus maps get a second knowledge lookup under the "Bonusmap" category before the
         // fallbacks run.
-        return (named = Knowledge(Category(kind), id)) is not null ? named
-            : kind == "BONUSMAPS" && Knowledge("Bonusmap", id) is { } alone ? alone
+        return Knowledge(Category(kind), id) is { } named ? named
+            : kind == "BONUSMAPS" && Knowledge("Bonusmap", id) is { } bonusMap ? bonusMap
             : space is not null && GameCatalog.Find(space, id) is { } listed ? listed.Name
             : $"{KindLabel(kind)} #{id}";
     }

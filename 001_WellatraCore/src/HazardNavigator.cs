@@ -119,7 +119,7 @@ public static class HazardNavigator
         }
         // Route around only the hazards the straight line crosses; the growth loop below pulls in any hazard
         // that touches one already chosen.
-        List<Circle> cleared = allCircles.Where(c => !ClearSegment(start, goal, [c], false)).ToList();
+        List<Circle> chosen = allCircles.Where(c => !ClearSegment(start, goal, [c], false)).ToList();
         bool grew;
         do
         {
@@ -128,15 +128,15 @@ public static class HazardNavigator
             {
                 // Circles whose rims come within 8 units of a chosen circle join the set. The loop
                 // repeats until nothing new is added, so whole clusters are ringed together.
-                if (!cleared.Contains(circle) && cleared.Any(c => circle.Center.Distance(c.Center) <= circle.Radius + c.Radius + 8))
+                if (!chosen.Contains(circle) && chosen.Any(c => circle.Center.Distance(c.Center) <= circle.Radius + c.Radius + 8))
                 {
-                    cleared.Add(circle);
+                    chosen.Add(circle);
                     grew = true;
                 }
             }
             // More than 16 circles aborts the search; this caps the graph at 16 × 16 + 2 = 258
             // points.
-            if (cleared.Count > 16)
+            if (chosen.Count > 16)
             {
                 return false;
             }
@@ -145,7 +145,7 @@ public static class HazardNavigator
         // Candidate points ring each chosen hazard, plus the start and the goal. Dividing by cos(pi/16) keeps the
         // chords between neighbouring ring points outside the circle.
         List<Position> points = [start, goal];
-        foreach (Circle circle in cleared)
+        foreach (Circle circle in chosen)
         {
             for (int index = 0; index < 16; index++)
             {

@@ -134,8 +134,8 @@ internal static class QuestDefinitionParser
         Match match = Regex.Match(definitionText, @"<treeText(?:\s[^>]*)?>|</treeText>", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Singleline);
         while (match.Success)
         {
-            string flat = match.Value;
-            if (string.Equals(flat, "</treeText>", StringComparison.OrdinalIgnoreCase))
+            string tag = match.Value;
+            if (string.Equals(tag, "</treeText>", StringComparison.OrdinalIgnoreCase))
             {
                 // TryPop keeps a stray closing tag from throwing on an empty stack.
                 stack.TryPop(out _);
@@ -143,7 +143,7 @@ internal static class QuestDefinitionParser
                 continue;
             }
 
-            Match titleMatch = Regex.Match(flat, "title\\s*=\\s*[\"']([^\"']+)[\"']", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            Match titleMatch = Regex.Match(tag, "title\\s*=\\s*[\"']([^\"']+)[\"']", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             string title = string.Empty;
             if (titleMatch.Success)
             {
@@ -169,7 +169,7 @@ internal static class QuestDefinitionParser
 
         string normalizedKey = key.ToLowerInvariant();
         var values = new List<string>();
-        foreach (Match match in MetadataRegex.Matches(definitionText!))
+        foreach (Match match in MetadataRegex.Matches(definitionText))
         {
             // Only tag names listed in MetadataRegex can ever match, and unlike ParseMetadata the
             // closing name is not compared here.
@@ -192,11 +192,11 @@ internal static class QuestDefinitionParser
         var values = new List<QuestObjectiveCandidate>();
         // The three patterns run as separate passes, so results are grouped by kind rather than
         // kept in text order.
-        foreach (Match match in OpenGalaxyMapRegex.Matches(definitionText!))
+        foreach (Match match in OpenGalaxyMapRegex.Matches(definitionText))
             values.Add(new QuestObjectiveCandidate("openGalaxyMap", match.Groups["map"].Value, match.Value));
-        foreach (Match match in ScreenKeywordRegex.Matches(definitionText!))
+        foreach (Match match in ScreenKeywordRegex.Matches(definitionText))
             values.Add(new QuestObjectiveCandidate("screen", match.Groups["value"].Value, match.Value));
-        foreach (Match match in MoveToRegex.Matches(definitionText!))
+        foreach (Match match in MoveToRegex.Matches(definitionText))
             values.Add(new QuestObjectiveCandidate("moveToMapXY", $"{match.Groups["x"].Value} {match.Groups["y"].Value}", match.Value));
 
         return values;
@@ -207,7 +207,7 @@ internal static class QuestDefinitionParser
         if (string.IsNullOrWhiteSpace(definitionText))
             return Array.Empty<QuestRewardCandidate>();
 
-        return RewardRegex.Matches(definitionText!)
+        return RewardRegex.Matches(definitionText)
                           .Select(match => new QuestRewardCandidate(
                               match.Groups["type"].Value,
                               Cleanup.PlainText(match.Groups["value"].Value)))

@@ -60,7 +60,7 @@ public static class QuestMapResolver
             }
             foreach (var type in condition.TargetTypeIds)
             {
-                var inspected = (kind == "monster" ? s.Monsters : condition.Kind == "BOX" ? s.Boxes : s.Npcs).Any(e => e.TypeId == type && e.Visible && e.Attackable);
+                var attackableHere = (kind == "monster" ? s.Monsters : condition.Kind == "BOX" ? s.Boxes : s.Npcs).Any(e => e.TypeId == type && e.Visible && e.Attackable);
                 var observed = s.QuestNpcMaps.Where(v => v.TypeId == type).Select(v => v.MapId).Distinct().ToArray();
                 var official = kind == "npc" ? OfficialKnowledge.Default.CandidateMaps(type) : [];
                 var sources = (Index.GetValueOrDefault((kind, type))?.MapIds ?? []).Concat(official);
@@ -68,13 +68,13 @@ public static class QuestMapResolver
                 // when any exist.
                 if (kind == "npc") sources = sources.Concat(QuestTargets.Prerequisites(s, [type]).SelectMany(v =>
                 {
-                    var through = s.QuestNpcMaps.Where(m => m.TypeId == v.TypeId).Select(m => m.MapId).Distinct().ToArray();
-                    return through.Length > 0 ? through : v.CandidateMapIds.Concat(OfficialKnowledge.Default.CandidateMaps(v.TypeId!.Value));
+                    var observedMaps = s.QuestNpcMaps.Where(m => m.TypeId == v.TypeId).Select(m => m.MapId).Distinct().ToArray();
+                    return observedMaps.Length > 0 ? observedMaps : v.CandidateMapIds.Concat(OfficialKnowledge.Default.CandidateMaps(v.TypeId!.Value));
                 }));
                 // A fixed map wins, then observed maps, then the pooled sources; a condition on
                 // map 12 yields only [12].
                 var required = condition.MapId > 0 ? [condition.MapId] : observed.Length > 0 ? observed : sources.Distinct().ToArray();
-                var emitted = required.Concat(inspected ? [s.MapId] : []).Distinct();
+                var emitted = required.Concat(attackableHere ? [s.MapId] : []).Distinct();
                 foreach (var map in emitted) { if (!coverage.TryGetValue(map, out var set)) coverage[map] = set = []; set.Add(ci); }
             }
         }

@@ -359,11 +359,11 @@ public static class QuestPresentation
         var objectives = q.Conditions.Where(c => c.Kind is not "EMPTY" and not "RETURNTOQUESTGIVER").Select(c => Objective(c, s)).ToArray();
         // Only objectives with a required count, or already done, feed the average. Counted
         // objectives at 0.5 and 1 give an overall progress of 0.75.
-        var open = objectives.Where(o => o.Required is > 0 || o.Done).ToArray();
+        var counted = objectives.Where(o => o.Required is > 0 || o.Done).ToArray();
         // This repeats the completion and hand-in test from StateLabel, so a quest ready to hand
         // in shows full progress.
         bool done = completed || q.State == "COMPLETED" || (q.Active && (q.Redeemable || q.State is "FINISHED" or "REDEEMABLE"));
-        double progress = done ? 1 : open.Length == 0 ? 0 : open.Average(o => o.Progress);
+        double progress = done ? 1 : counted.Length == 0 ? 0 : counted.Average(o => o.Progress);
         string description = q.Description.Length > 0 ? q.Description : QuestKnowledge.Find("Quests", q.Id)?.Description ?? "";
         string title = DisplayName(q, q.Id);
         string state = StateLabel(q, completed);

@@ -56,8 +56,8 @@ public sealed class SessionLog(string directory, long fileLimit = 4 * 1024 * 102
             foreach (var file in files)
             {
                 if (!DateOnly.TryParseExact(file.Name[..10], "yyyy-MM-dd", CultureInfo.InvariantCulture,
-                    DateTimeStyles.None, out var day2)) continue;
-                if (file.FullName != _path && (day2 < DateOnly.FromDateTime(value.DateTime.AddDays(-retentionDays))
+                    DateTimeStyles.None, out var fileDay)) continue;
+                if (file.FullName != _path && (fileDay < DateOnly.FromDateTime(value.DateTime.AddDays(-retentionDays))
                     || total + file.Length > totalLimit)) file.Delete();
                 else total += file.FullName == _path ? Math.Max(fileLimit, file.Length) : file.Length;
             }
