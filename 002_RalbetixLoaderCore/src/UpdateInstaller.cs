@@ -80,7 +80,7 @@ public sealed class UpdateInstaller
             // The upper 16 bits of the external attributes hold the Unix mode; type bits 0xF000
             // equal to 0xA000 mark a symbolic link, which is refused. With the count check above,
             // each unique listed path must appear exactly once.
-            if(!expected.TryGetValue(entry.FullName,out var file)||!seen.Add(entry.FullName)||entry.Length!=file.Size||((entry.ExternalAttributes>>16)&61440)==40960)throw new InvalidDataException("Paket içeriği uyuşmuyor.");
+            if(!expected.TryGetValue(entry.FullName,out var file)||!seen.Add(entry.FullName)||entry.Length!=file.Size||((entry.ExternalAttributes>>16)&0xF000)==0xA000)throw new InvalidDataException("Paket içeriği uyuşmuyor.");
             var target=ReleaseVerifier.ContainedPath(destination,entry.FullName);Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             await using var input=entry.Open();await using var output=new FileStream(target,FileMode.CreateNew,FileAccess.Write,FileShare.None,81920,true);await input.CopyToAsync(output,ct);
         }
